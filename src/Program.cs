@@ -72,7 +72,7 @@ namespace TALVILIX.GoogleContactsSync.ConsoleApp
             RequestSettings settings = new RequestSettings(GOOGLE_APP_NAME, username, password);
             ContactsRequest cr = new ContactsRequest(settings);
 
-            // English: Retrieves a paged list of contacts, and removes the global address ones, until a page yields nothing to delete.
+            // English: Retrieves a paged list of contacts, and removes the global address ones, until no page is left with anything to delete.
             Feed<Contact> contactFeed = cr.GetContacts();
             // Paging is off so each pass sees only one page, keeping every delete batch no larger
             // than a single page.
@@ -99,10 +99,10 @@ namespace TALVILIX.GoogleContactsSync.ConsoleApp
                 Console.WriteLine("BATCH DELETING {0} Contacts", contactsToDelete.Count);
                 // English: Batches up the delete so it doesn't blow up the entire thing.
                 cr.Batch(contactsToDelete, contactFeed, GDataBatchOperationType.delete);
-                // Deletes shift the remaining contacts, so the first page is fetched again rather
-                // than following the next page link.
-                contactFeed = cr.GetContacts();
-            } while (contactFeed.Entries.Count() > 0 && contactsToDelete.Count > 0);
+                // Deletes shift the remaining contacts, so the first page is fetched again after them;
+                // a page with nothing to delete is followed by the next page link, until there is none.
+                contactFeed = contactsToDelete.Count > 0 ? cr.GetContacts() : cr.Get(contactFeed, FeedRequestType.Next);
+            } while (contactFeed != null && contactFeed.Entries.Count() > 0);
         }
 
         private static void InsertContacts(List<Contact> contacts, string username, string password)

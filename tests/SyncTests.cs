@@ -42,6 +42,19 @@ namespace TALVILIX.GoogleContactsSync.ConsoleApp.Tests
         }
 
         [Fact]
+        public void DeletesTaggedContactsBehindAFirstPageWithoutAny()
+        {
+            Write(SOURCE, Person("s1", "Ada", "work", "Team", "A"));
+            Write(DESTINATION, Enumerable.Range(0, 25).Select(i => Person("d" + i, "Own " + i, "work", "Team", "A"))
+                .Append(Person("old", "Ada", "work", "Origin", "Global Address List")).ToArray());
+
+            Run();
+
+            Assert.Single(Read(DESTINATION), contact => contact.Name.FullName == "Ada");
+            Assert.Equal(26, Read(DESTINATION).Count);
+        }
+
+        [Fact]
         public void InsertsBatchesOfAtMostAHundredAndANewRunDeletesTheLastOnePageByPage()
         {
             Write(SOURCE, Enumerable.Range(0, 250).Select(i => Person("s" + i, "Person " + i, "work", "Team", "A")).ToArray());

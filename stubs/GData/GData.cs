@@ -26,18 +26,25 @@ namespace Google.GData.Client
         // The service's default page size.
         const int PAGE_SIZE = 25;
         readonly List<T> allEntries;
+        readonly int start;
 
-        internal Feed(List<T> allEntries)
+        internal Feed(List<T> allEntries, int start)
         {
             this.allEntries = allEntries;
+            this.start = start;
         }
 
         public bool AutoPaging { get; set; }
 
-        public IEnumerable<T> Entries => AutoPaging ? allEntries : allEntries.Take(PAGE_SIZE);
+        public IEnumerable<T> Entries => AutoPaging ? allEntries.Skip(start) : allEntries.Skip(start).Take(PAGE_SIZE);
+
+        // Where the next page link points, or null when this page is the last.
+        internal int? NextStart => start + PAGE_SIZE < allEntries.Count ? start + PAGE_SIZE : null;
     }
 
     public enum GDataBatchOperationType { insert, delete }
+
+    public enum FeedRequestType { Next }
 }
 
 namespace Google.GData.Contacts
@@ -89,7 +96,13 @@ namespace Google.Contacts
 
         public Feed<Contact> GetContacts()
         {
-            return new Feed<Contact>(Load());
+            return new Feed<Contact>(Load(), 0);
+        }
+
+        // Follows the feed's next page link; null when it has none.
+        public Feed<Contact> Get(Feed<Contact> feed, FeedRequestType operation)
+        {
+            return feed.NextStart is int next ? new Feed<Contact>(Load(), next) : null;
         }
 
         public void Batch(List<Contact> entries, Feed<Contact> feed, GDataBatchOperationType type)
