@@ -50,8 +50,9 @@ namespace TALVILIX.GoogleContactsSync.ConsoleApp.Tests
 
             Run();
 
-            Assert.Single(Read(DESTINATION), contact => contact.Name.FullName == "Ada");
-            Assert.Equal(26, Read(DESTINATION).Count);
+            List<Contact> destination = Read(DESTINATION);
+            Assert.Single(destination, contact => contact.Name.FullName == "Ada");
+            Assert.Equal(26, destination.Count);
         }
 
         [Fact]
